@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace TwoWaySync
+{
+	/// <summary>
+	/// Per-item sync results. It adds no members of its own.
+	/// </summary>
+	public class ItemSyncResultList : List<ItemSyncResult>
+	{
+	}
+}
