@@ -11,7 +11,7 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
-using TwoWaySync.Path;
+using TwoWaySync.ChoPGP;
 
 namespace TwoWaySync.Dav
 {
@@ -847,7 +847,7 @@ namespace TwoWaySync.Dav
                             }
                             try
                             {
-                                paranoidKey = AesKeyUtils.ToByteArray(System.Text.Encoding.Default.GetString(paranoidKeyFromWeb));
+                                paranoidKey = ToByteArray(System.Text.Encoding.Default.GetString(paranoidKeyFromWeb));
                             }
                             catch (FormatException ex4)
                             {

@@ -8,7 +8,7 @@ namespace TwoWaySync.Snapshots
     public class SnapshotException : WrapperException
     {
         public SnapshotException(Exception innerException)
-            : base(typeof(SnapshotException), innerException)
+            : base(typeof(SnapshotException), innerException, null, null)
         {
         }
     }
