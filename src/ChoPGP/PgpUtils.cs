@@ -28,7 +28,16 @@ namespace TwoWaySync.ChoPGP
                 throw new ArgumentException("The PGP key ring has no encryption key.");
             }
             PgpSecretKey signingKey = ring.GetSecretKey();
-            PgpPrivateKey privateKey = signingKey.ExtractPrivateKey(password.ToCharArray());
+            PgpPrivateKey privateKey;
+            try
+            {
+                privateKey = signingKey.ExtractPrivateKey(password.ToCharArray());
+            }
+            catch (PgpException e)
+            {
+                // DavManager takes an ArgumentException as the failure of a bad key or password.
+                throw new ArgumentException("The PGP secret key can't be unlocked with this password.", e);
+            }
 
             using (var output = new MemoryStream())
             {
@@ -70,8 +79,14 @@ namespace TwoWaySync.ChoPGP
             PgpEncryptedDataList encryptedDataList;
             using (Stream input = PgpUtilities.GetDecoderStream(new MemoryStream(data)))
             {
-                PgpObject pgpObject = new PgpObjectFactory(input).NextPgpObject();
-                encryptedDataList = pgpObject as PgpEncryptedDataList;
+                try
+                {
+                    encryptedDataList = new PgpObjectFactory(input).NextPgpObject() as PgpEncryptedDataList;
+                }
+                catch (UnsupportedPacketVersionException e)
+                {
+                    throw new IOException("The data is no OpenPGP message.", e);
+                }
                 if (encryptedDataList == null)
                 {
                     throw new IOException("The data is no OpenPGP encrypted message.");
