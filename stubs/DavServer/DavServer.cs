@@ -227,24 +227,13 @@ namespace Stubs
             {
                 return;
             }
+            // The new content comes with its own vector and key: what the header leaves out or
+            // leaves empty is cleared.
             lock (_props)
             {
-                Dictionary<string, string> stored;
-                if (!_props.TryGetValue(path, out stored))
-                {
-                    stored = _props[path] = new Dictionary<string, string>();
-                }
-                foreach (KeyValuePair<string, string> pair in ParseExtendedProps(header).Where(p => p.Key == InitializationVector || p.Key == ParanoidKey))
-                {
-                    if (pair.Value.Length == 0)
-                    {
-                        stored.Remove(pair.Key);
-                    }
-                    else
-                    {
-                        stored[pair.Key] = pair.Value;
-                    }
-                }
+                _props[path] = ParseExtendedProps(header)
+                    .Where(p => (p.Key == InitializationVector || p.Key == ParanoidKey) && p.Value.Length > 0)
+                    .ToDictionary(p => p.Key, p => p.Value);
             }
         }
 
