@@ -74,7 +74,7 @@ namespace Stubs
             HttpListenerResponse response = context.Response;
             try
             {
-                string relative = string.Join("/", context.Request.Url.AbsolutePath.Split('/').Select(Uri.UnescapeDataString)).Trim('/');
+                string relative = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).Trim('/');
                 string path = Path.Combine(_folder, relative.Replace('/', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar);
                 switch (context.Request.HttpMethod)
                 {
