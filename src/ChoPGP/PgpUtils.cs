@@ -20,6 +20,10 @@ namespace TwoWaySync.ChoPGP
         /// </summary>
         public static byte[] EncryptAndSign(byte[] data, byte[] pgpPrivateKey, string password)
         {
+            if (password == null)
+            {
+                throw new ArgumentNullException(nameof(password));
+            }
             PgpSecretKeyRing ring = ReadSecretKeyRing(pgpPrivateKey);
             PgpPublicKey encryptionKey = ring.GetPublicKeys().FirstOrDefault(k => k.IsEncryptionKey && !k.IsMasterKey)
                                          ?? ring.GetPublicKeys().FirstOrDefault(k => k.IsEncryptionKey);

@@ -168,6 +168,7 @@ namespace TwoWaySync.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, PgpUtils.DecryptAndVerify(message, PgpKey, "secret"));
 
             Assert.Throws<ArgumentException>(() => PgpUtils.DecryptAndVerify(message, MakeSecretKeyRing("other"), "other"));
+            Assert.ThrowsAny<ArgumentException>(() => PgpUtils.EncryptAndSign(new byte[] { 1 }, PgpKey, null));
             Assert.Throws<IOException>(() => PgpUtils.DecryptAndVerify(Encoding.ASCII.GetBytes("no message"), PgpKey, "secret"));
             Assert.Throws<IOException>(() => PgpUtils.DecryptAndVerify(new byte[] { 0x8c, 1, 2, 3 }, PgpKey, "secret"));
         }
