@@ -19,8 +19,11 @@ namespace TwoWaySync.ChoPGP
             var ld = new PgpLiteralDataGenerator();
             // This overload takes no length, so input of unknown size can be written. The buffer
             // size also sets the chunk size of each read.
-            Stream pOut = ld.Open(output, fileType, name, DateTime.Now, buffer);
-            PipeStreamContents(input, pOut, buffer.Length);
+            // Closing pOut writes the last partial packet; output itself stays open.
+            using (Stream pOut = ld.Open(output, fileType, name, DateTime.Now, buffer))
+            {
+                PipeStreamContents(input, pOut, buffer.Length);
+            }
         }
 
         private static void PipeFileContents(FileInfo file, Stream pOut, int bufSize)

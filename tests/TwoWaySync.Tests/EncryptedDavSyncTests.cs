@@ -172,5 +172,21 @@ namespace TwoWaySync.Tests
             Assert.Throws<IOException>(() => PgpUtils.DecryptAndVerify(Encoding.ASCII.GetBytes("no message"), PgpKey, "secret"));
             Assert.Throws<IOException>(() => PgpUtils.DecryptAndVerify(new byte[] { 0x8c, 1, 2, 3 }, PgpKey, "secret"));
         }
+
+        [Fact]
+        public void LiteralDataOfUnknownLengthIsWrittenWhole()
+        {
+            using (var output = new MemoryStream())
+            {
+                ChoPGPUtility.WriteStreamToLiteralData(output, PgpLiteralData.Binary, new MemoryStream(_plain), new byte[64], "a.txt");
+
+                var literalData = (PgpLiteralData)new PgpObjectFactory(output.ToArray()).NextPgpObject();
+                using (var read = new MemoryStream())
+                {
+                    literalData.GetInputStream().CopyTo(read);
+                    Assert.Equal(_plain, read.ToArray());
+                }
+            }
+        }
     }
 }
