@@ -781,7 +781,7 @@ namespace TwoWaySync.Dav
 
         /// <summary>
         /// True when the file cannot be decrypted: decryption is not wanted, or the key it needs
-        /// (shared AES or PGP private) is not configured.
+        /// (shared AES, or PGP private with its password) is not configured.
         /// </summary>
         private bool MustKeepFileEncrypted(SyncableItem src)
         {
@@ -793,7 +793,7 @@ namespace TwoWaySync.Dav
             {
                 return true;
             }
-            if (_pgpPrivateKey == null && src.PgpEncryptedParanoidKey != null)
+            if ((_pgpPrivateKey == null || _pgpPrivateKeyPassword == null) && src.PgpEncryptedParanoidKey != null)
             {
                 return true;
             }
@@ -870,7 +870,7 @@ namespace TwoWaySync.Dav
                             var keyType 
                                 = (_paranoidKey == null && src.PgpEncryptedParanoidKey == null)
                                 ? "AES-256"
-                                : (_pgpPrivateKey == null && src.PgpEncryptedParanoidKey != null)
+                                : ((_pgpPrivateKey == null || _pgpPrivateKeyPassword == null) && src.PgpEncryptedParanoidKey != null)
                                 ? "PGP private"
                                 : "unknown";
                             throw new DavStorageException(null, null, 

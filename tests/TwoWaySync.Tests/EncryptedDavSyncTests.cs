@@ -150,7 +150,7 @@ namespace TwoWaySync.Tests
         }
 
         [Fact]
-        public void AWrongPgpPasswordFailsTheUploadAndTheDownload()
+        public void AWrongOrMissingPgpPasswordFailsTheUploadAndTheDownload()
         {
             Assert.IsType<ArgumentException>(Sync(_folders.Left, Dav(null, PgpKey, "wrong")).InnerException.InnerException);
             Upload(Dav(null, PgpKey, "secret"));
@@ -159,6 +159,9 @@ namespace TwoWaySync.Tests
 
             Assert.IsType<PgpException>(error.InnerException.InnerException);
             Assert.Contains("wrong password", error.ExtraMessage);
+            error = Assert.IsType<LocalStorageException>(Download(Dav(null, PgpKey, null)));
+            Assert.StartsWith("Can't decrypt the file as no PGP private key is available.", error.ExtraMessage);
+            Assert.False(File.Exists(Downloaded("a.txt")));
         }
 
         [Fact]
