@@ -458,6 +458,13 @@ namespace TwoWaySync.Dav
                         request.ContentLength = src.Size + (alignment - (int)(src.Size % alignment));
                         Logger.Info("Created a new initialization vector for encryption.");
                     }
+                    else if (src.PgpEncryptedParanoidKey != null)
+                    {
+                        // A file kept encrypted goes with the PGP-wrapped key of its vector. A
+                        // listing's XML leaves the key's lines ending in LF; the header takes CRLF.
+                        encPreparation = EscapeCrLfsAndQuotesWithBackslashes(
+                            src.PgpEncryptedParanoidKey.Replace("\r\n", "\n").Replace("\n", "\r\n"));
+                    }
 
                     if (vector != null)
                     {

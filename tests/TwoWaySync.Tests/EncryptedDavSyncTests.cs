@@ -62,10 +62,10 @@ namespace TwoWaySync.Tests
         /// Syncs a local folder with the server as the example does; returns the error that
         /// reached ErrorOccurred, or null.
         /// </summary>
-        private Exception Sync(string local, DavManager dav, bool keepEncrypted = false)
+        private Exception Sync(string local, DavManager dav, bool keepEncrypted = false, string snapshots = null)
         {
             Exception error = null;
-            FolderSync sync = SyncRunner.Create(new LocalManager(local, SyncRunner.Logger), dav, _folders.Make(Guid.NewGuid().ToString("N")));
+            FolderSync sync = SyncRunner.Create(new LocalManager(local, SyncRunner.Logger), dav, snapshots ?? _folders.Make(Guid.NewGuid().ToString("N")));
             sync.PreprocessMatches = (matches, leftFolder, rightFolder, pair, state) =>
             {
                 matches.ForEach(m => m.Right.KeepEncrypted = keepEncrypted);
@@ -147,6 +147,21 @@ namespace TwoWaySync.Tests
 
             Assert.Null(Download(dav));
             Assert.Equal(_plain, File.ReadAllBytes(Downloaded("a.txt")));
+        }
+
+        [Fact]
+        public void AFileKeptEncryptedGoesBackWithItsPgpWrappedKey()
+        {
+            Upload(Dav(null, PgpKey, "secret"));
+            string snapshots = _folders.Make("kept");
+            Assert.Null(Sync(_download, Dav(null, PgpKey, "secret"), true, snapshots));
+            File.SetLastWriteTimeUtc(Directory.GetFiles(Path.Combine(_download, ".encrypted")).Single(), DateTime.UtcNow.AddMinutes(1));
+
+            Assert.Null(Sync(_download, Dav(null, PgpKey, "secret"), true, snapshots));
+
+            string again = _folders.Make("again");
+            Assert.Null(Sync(again, Dav(null, PgpKey, "secret")));
+            Assert.Equal(_plain, File.ReadAllBytes(Path.Combine(again, ".encrypted", "a.txt")));
         }
 
         [Fact]
