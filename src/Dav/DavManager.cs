@@ -497,7 +497,7 @@ namespace TwoWaySync.Dav
 
                     Logger.Info(string.Format("URL: \"{0}\", METHOD: \"{1}\".",
                                               dest.FullPath, request.Method));
-                    var totalBytesRead = 0;
+                    var totalBytesRead = 0L;
                     Logger.Info("Opening source stream for reading.");
                     using (var readStream = src.StorageManager.GetOutputWrapperStream(src))
                     {

@@ -192,7 +192,7 @@ namespace TwoWaySync.Local
                     using (BinaryReader reader = new BinaryReader(srcStream))
                     {
                         Logger.Info("Opening destination stream for writing.");
-                        int totalLength = 0;
+                        long totalLength = 0;
                         using (var fileStream = new System.IO.FileStream(path, System.IO.FileMode.OpenOrCreate))
                         {
                             wasStreamOpened = true;

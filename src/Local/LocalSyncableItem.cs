@@ -41,9 +41,9 @@ namespace TwoWaySync.Local
 
         private string GetRelativePathFromFullPath(string rootPath, string fullPath)
         {
-            // A full path that doesn't contain the root is kept whole. Otherwise the root prefix
-            // is cut off and separators are trimmed.
-            if (fullPath.IndexOf(rootPath) < 0)
+            // A full path that doesn't start with the root is kept whole. Otherwise the root
+            // prefix is cut off and separators are trimmed.
+            if (!fullPath.StartsWith(rootPath))
             {
                 return fullPath;
             }
