@@ -92,10 +92,7 @@ namespace TwoWaySync
 		/// </summary>
 		public static string ShortHash(string stringToHash)
 		{
-			using (var sha1 = new SHA1Managed())
-			{
-				return LongHash(stringToHash).Substring(0, 8);
-			}
+			return LongHash(stringToHash).Substring(0, 8);
 		}
 
 		public static string LongHash(string stringToHash)

@@ -40,8 +40,7 @@ namespace TwoWaySync
                                         : innerException.Message + ' ' + extraMessage;
                 return string.Format("Exception: {0}; InnerException: {1}", exceptionType.Name, innerMessage);
             }
-            var message = extraMessage;
-            return string.Format("Exception: {0}; Message: {1}", exceptionType.Name, message);
+            return string.Format("Exception: {0}; Message: {1}", exceptionType.Name, extraMessage);
         }
 
         /// <summary>

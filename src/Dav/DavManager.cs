@@ -132,10 +132,9 @@ namespace TwoWaySync.Dav
             {
                 rfc822Date = rfc822Date.Substring(0, rfc822Date.Length - 3).TrimEnd();
             }
-            var kind = DateTimeKind.Utc;
             return DateTime.SpecifyKind(DateTime.ParseExact(rfc822Date,
                 "ddd, dd MMM yyyy HH:mm:ss",
-                CultureInfo.InvariantCulture), kind);
+                CultureInfo.InvariantCulture), DateTimeKind.Utc);
         }
 
         private List<SyncableItem> ParseMultistatusToWebDavItemCollection(
@@ -259,8 +258,7 @@ namespace TwoWaySync.Dav
 
                 using (WebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    Type metadata = typeof(multistatus);
-                    var serializer = new System.Xml.Serialization.XmlSerializer(metadata);
+                    var serializer = new System.Xml.Serialization.XmlSerializer(typeof(multistatus));
                     using (System.IO.Stream oStream = response.GetResponseStream())
                     {
                         using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create(oStream))
