@@ -256,7 +256,7 @@ namespace TwoWaySync.Dav
                     requestStream.Write(buffer, 0, buffer.Length);
                 }
 
-                using (WebResponse response = (HttpWebResponse)request.GetResponse())
+                using (WebResponse response = request.GetResponse())
                 {
                     var serializer = new System.Xml.Serialization.XmlSerializer(typeof(multistatus));
                     using (System.IO.Stream oStream = response.GetResponseStream())
@@ -453,7 +453,7 @@ namespace TwoWaySync.Dav
                         // Padded length: for a 16-byte block, a 100-byte file becomes 112 and a
                         // 96-byte file becomes 112, since a full block is always added.
                         var alignment = aesEncryptor.BlockSize / 8;
-                        request.ContentLength = src.Size + (alignment - (int)(src.Size % alignment));
+                        request.ContentLength = src.Size + (alignment - src.Size % alignment);
                         Logger.Info("Created a new initialization vector for encryption.");
                     }
                     else if (src.PgpEncryptedParanoidKey != null)
@@ -930,7 +930,7 @@ namespace TwoWaySync.Dav
 
                 Logger.Info(string.Format("URL: \"{0}\", METHOD: \"{1}\".",
                                           fullDavPath, request.Method));
-                var response = (HttpWebResponse)request.GetResponse();
+                var response = request.GetResponse();
                 Logger.Info("Got a response.");
                 var wrapperStream = GetDavWrapperStream(response, paranoidKey, paranoidVector);
                 Logger.Info("DavManager.GetOutputWrapperStream normal exit.");
@@ -962,7 +962,7 @@ namespace TwoWaySync.Dav
                     item.FullPath, request.Method));
 
                 // Any success status counts; the body is not read.
-                WebResponse response = (HttpWebResponse)request.GetResponse();
+                WebResponse response = request.GetResponse();
                 response.Close();
             }
             catch (WebException ex)
@@ -998,7 +998,7 @@ namespace TwoWaySync.Dav
                 Logger.Info(string.Format("URL: \"{0}\", METHOD: \"{1}\".",
                                           item.FullPath, request.Method));
 
-                WebResponse response = (HttpWebResponse)request.GetResponse();
+                WebResponse response = request.GetResponse();
                 response.Close();
             }
             catch (WebException wex)
