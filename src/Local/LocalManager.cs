@@ -150,12 +150,12 @@ namespace TwoWaySync.Local
                             if (dest.ParanoidVector != null) // custom code for paranoid files; use SafeFileName that doesn't include the vector
                             {
                                 Logger.Info("Earlier existing file was encrypted.");
-                                newSafeFileName = String.Concat(Path.GetFileNameWithoutExtension(dest.SafeFileName), ".iv.", src.ParanoidVector, Path.GetExtension(dest.SafeFileName));
+                                newSafeFileName = String.Concat(Path.GetFileNameWithoutExtension(dest.SafeFileName), StorageManagerUtils.ParanoidIVSuffix, src.ParanoidVector, Path.GetExtension(dest.SafeFileName));
                             }
                             else
                             {
                                 Logger.Info("Earlier existing file was not encrypted.");
-                                newSafeFileName = String.Concat(Path.GetFileNameWithoutExtension(dest.FileName), ".iv.", src.ParanoidVector, Path.GetExtension(dest.FileName));
+                                newSafeFileName = String.Concat(Path.GetFileNameWithoutExtension(dest.FileName), StorageManagerUtils.ParanoidIVSuffix, src.ParanoidVector, Path.GetExtension(dest.FileName));
                             }
                             path = Path.Combine(Path.GetDirectoryName(dest.FullPath), newSafeFileName);
                             // The same vector gives the same name, and the move is skipped.
@@ -173,7 +173,7 @@ namespace TwoWaySync.Local
                         {
                             // With no file yet, only the target name changes; the file is created
                             // below.
-                            dest.FileName = String.Concat(Path.GetFileNameWithoutExtension(dest.FileName), ".iv.", src.ParanoidVector, Path.GetExtension(dest.FileName));
+                            dest.FileName = String.Concat(Path.GetFileNameWithoutExtension(dest.FileName), StorageManagerUtils.ParanoidIVSuffix, src.ParanoidVector, Path.GetExtension(dest.FileName));
                             dest.FullPath = Path.Combine(Path.GetDirectoryName(path), dest.FileName);
                         }
                     }
